@@ -1,0 +1,15 @@
+using System;
+using System.Xml.Serialization;
+
+namespace CloudPhoneSystems.Classes.Nextiva
+{
+    /// <summary>
+    /// Event reply body; EventId maps to the element of the same name.
+    /// </summary>
+    [Serializable()]
+    [XmlRoot("EventResponse", Namespace = "http://schema.broadsoft.com/xsi")]
+    public class EventResponseData
+    {
+        public string EventId { get; set; }
+    }
+}

@@ -1,0 +1,28 @@
+using CloudPhoneSystems.Interfaces;
+using System;
+using System.Xml.Serialization;
+
+namespace CloudPhoneSystems.Classes.Nextiva
+{
+    /// <summary>
+    /// Subscription request body in the provider's namespace.
+    /// </summary>
+    [Serializable()]
+    [XmlRoot("Subscription", Namespace = "http://schema.broadsoft.com/xsi")]
+    public class SubscriptionRequestData
+    {
+        [XmlElement("targetIdType")]
+        public string TargetIdType { get; set; }
+        [XmlElement("event")]
+        public string Event { get; set; }
+        /// <summary>
+        /// The value set by NextivaAPI is 10000.
+        /// </summary>
+        [XmlElement("expires")]
+        public int Expires { get; set; }
+        [XmlElement("channelSetId")]
+        public string ChannelSetId { get; set; }
+        [XmlElement("applicationId")]
+        public string ApplicationId { get; set; }
+    }
+}
