@@ -46,6 +46,7 @@ namespace CloudPhoneSystems.Classes
                 if (_ws != null && _ws.IsListening) return;
                 _ws = new WebServer(Response, REDIRECT_URI);
                 _ws.Run();
+                _connected = true;
                 // OnConnect must be assigned before Connect, since it is invoked without a null
                 // check.
                 OnConnect();

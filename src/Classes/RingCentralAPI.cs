@@ -27,6 +27,7 @@ namespace CloudPhoneSystems.Classes
 		private string _notificationLog;
 		private string _callConnectedLog;
 		private string _authenticatedLog;
+		private SubscriptionService _subscription;
         #endregion
 
         #region Properties 
@@ -135,6 +136,7 @@ namespace CloudPhoneSystems.Classes
 				sub.Remove();
 
 			sub.Register();
+			_subscription = sub;
 		}
         #endregion
 
@@ -203,7 +205,16 @@ namespace CloudPhoneSystems.Classes
 
 	    public void Dispose()
 	    {
-	        
+	        if (_subscription != null)
+	        {
+	            _subscription.Remove();
+	            _subscription = null;
+	        }
+	        if (_ws != null)
+	        {
+	            _ws.Stop();
+	            _ws = null;
+	        }
 	    }
 	}
 }

@@ -13,10 +13,7 @@ namespace CloudPhoneSystems.Classes.Nextiva
     {
         [XmlElement("channelId")]
         public string ChannelId { get; set; }
-        /// <summary>
-        /// Bound to the element name "exires", so an element spelled "expires" leaves this at 0.
-        /// </summary>
-        [XmlElement("exires")]
+        [XmlElement("expires")]
         public int Expires { get; set; }
     }
 }
