@@ -101,7 +101,7 @@ namespace CloudPhoneSystems.Classes
 
         private bool _sendHeartbeats = true;
         /// <summary>
-        /// Runs the poll loop on a pool thread; the loop ends only when a heartbeat throws.
+        /// Runs the poll loop on a pool thread until Dispose or a failed heartbeat clears _sendHeartbeats.
         /// </summary>
         private async void StartSendingHeartbeat()
         {
@@ -271,7 +271,8 @@ namespace CloudPhoneSystems.Classes
             {
                 // The chosen server stays in static state shared by all requests.
                 CreateHttpRequest.SetUrl(seed);
-                var response = CreateHttpRequest.WithGetMethod($"com.broadsoft.xsi-actions/v2.0/user/{_login}/calls", _login, _password).GetResponse();
+                // Closed at once, or it holds one of the few connections allowed to the server.
+                CreateHttpRequest.WithGetMethod($"com.broadsoft.xsi-actions/v2.0/user/{_login}/calls", _login, _password).GetResponse().Close();
                 return true;
             }
             catch (Exception e)
@@ -377,6 +378,7 @@ namespace CloudPhoneSystems.Classes
 
         public void Dispose()
         {
+            _sendHeartbeats = false;
         }
         #endregion
     }

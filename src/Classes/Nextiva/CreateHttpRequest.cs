@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Net;
 using System.Text;
 
@@ -15,18 +16,23 @@ namespace CloudPhoneSystems.Classes.Nextiva
 
         public static void SetUrl(int serverNumber)
         {
+            // The host program's config may name another server address, "#" as in BASEURL.
+            var baseUrl = ConfigurationManager.AppSettings["NextivaServerUrl"] ?? BASEURL;
             if (serverNumber ==0)
             {
-                _baseUrl = BASEURL.Replace("#", "");
+                _baseUrl = baseUrl.Replace("#", "");
             }
             else
             {
-                _baseUrl = BASEURL.Replace("#", serverNumber.ToString());
+                _baseUrl = baseUrl.Replace("#", serverNumber.ToString());
             }
         }
         public static HttpWebRequest WithPostMethod(string url, string login, string password)
         {
-            return CreateRequest(login, password, url, "POST");
+            var webRequest = CreateRequest(login, password, url, "POST");
+            // An empty body said as such: Mono sends none otherwise, and servers may answer 411.
+            webRequest.ContentLength = 0;
+            return webRequest;
         }
 
         public static HttpWebRequest WithPutMethod(string url, string login, string password)
