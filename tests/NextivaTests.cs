@@ -59,6 +59,17 @@ namespace CloudPhoneSystems.Tests
         }
 
         [Fact]
+        public void ACallListOver8KbIsReadWhole()
+        {
+            // About 85 bytes a call in the list.
+            for (var i = 0; i < 100; i++)
+                _server.IncomingCall((5550200 + i).ToString(), "Caller");
+            Assert.True(Connect(Password));
+            for (var i = 0; i < 100; i++)
+                Assert.True(Next(out _));
+        }
+
+        [Fact]
         public void RingOutPlacesTheDigitsAsAnOutboundCall()
         {
             Assert.True(Connect(Password));

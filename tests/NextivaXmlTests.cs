@@ -48,6 +48,8 @@ namespace CloudPhoneSystems.Tests
                 "<Channel xmlns='http://schema.broadsoft.com/xsi'><channelId>c-1</channelId><expires>3600</expires></Channel>");
             Assert.Equal("c-1", reply.ChannelId);
             Assert.Equal(3600, reply.Expires);
+            Assert.Equal("ev-1", XmlCustomSerializer.DeserializeData<EventResponseData>(
+                "<EventResponse xmlns='http://schema.broadsoft.com/xsi'><eventID>ev-1</eventID></EventResponse>").EventId);
         }
     }
 }

@@ -49,6 +49,8 @@ namespace CloudPhoneSystems.Tests
             Platform.IncomingCall("5550112", "Bob Caller");
             Assert.Equal(new[] { "5550111", "5550112" }, calls.ConvertAll(c => c.PhoneNumber));
 
+            // Signing in again replaces the subscription, so Dispose still ends every one.
+            phone.Subscribe();
             phone.Dispose();
             Platform.IncomingCall("5550113", "Cy Caller");
             Assert.Equal(2, calls.Count);

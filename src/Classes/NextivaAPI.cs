@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -204,10 +205,12 @@ namespace CloudPhoneSystems.Classes
                         var str = new StringBuilder();
                         if (stream != null)
                         {
-                            // A single read of at most 8192 bytes; longer replies are cut off
-                            // here.
-                            int responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length);
-                            str.Append(Encoding.UTF8.GetString(responseBuffer, 0, responseBufferLength));
+                            // Read in 8192-byte parts to the end, then decoded as a whole.
+                            int responseBufferLength;
+                            var bytes = new MemoryStream();
+                            while ((responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length)) > 0)
+                                bytes.Write(responseBuffer, 0, responseBufferLength);
+                            str.Append(Encoding.UTF8.GetString(bytes.ToArray()));
                             var rssXml = new XmlDocument();
                             rssXml.LoadXml(str.ToString());
                             if (rssXml.GetElementsByTagName("state").Item(0).InnerText != "Active")
@@ -304,8 +307,11 @@ namespace CloudPhoneSystems.Classes
                         var str = new StringBuilder();
                         if (stream != null)
                         {
-                            int responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length);
-                            str.Append(Encoding.UTF8.GetString(responseBuffer, 0, responseBufferLength));
+                            int responseBufferLength;
+                            var bytes = new MemoryStream();
+                            while ((responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length)) > 0)
+                                bytes.Write(responseBuffer, 0, responseBufferLength);
+                            str.Append(Encoding.UTF8.GetString(bytes.ToArray()));
                             var rssXml = new XmlDocument();
                             rssXml.LoadXml(FixXmlFormatting(str.ToString()));
                             foreach (XmlNode call in rssXml.GetElementsByTagName("call"))

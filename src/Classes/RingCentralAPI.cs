@@ -100,6 +100,8 @@ namespace CloudPhoneSystems.Classes
 			}
 			catch
 			{
+				if (!_testConnection)
+					ErrorEvent(this, null);
 				MessageBox.Show("Connection Failed - invalid credentials");
 			}
 			// The listener is torn down after the first callback, whether sign-in succeeded or
@@ -132,8 +134,8 @@ namespace CloudPhoneSystems.Classes
 			}
 
 			// An existing live subscription is removed before registering again.
-			if (sub.Alive())
-				sub.Remove();
+			if (_subscription != null && _subscription.Alive())
+				_subscription.Remove();
 
 			sub.Register();
 			_subscription = sub;
@@ -172,6 +174,7 @@ namespace CloudPhoneSystems.Classes
 
 		private void ErrorEvent(object sender, SubscriptionEventArgs args)
 		{
+			_connected = false;
 			if(OnError==null) return;
 			if(Parent!=null)
 			{
