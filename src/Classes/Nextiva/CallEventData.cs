@@ -11,12 +11,12 @@ namespace CloudPhoneSystems.Classes.Nextiva
     {
         private readonly XNamespace _xsiNamespace;
         private readonly XElement _rootNode;
-        private readonly XNamespace _defaultNamespace;
+        private readonly XNamespace _schemaInstanceNamespace;
         public CallEventData(string data)
         {
             var doc = XDocument.Parse(data);
             _xsiNamespace = "http://schema.broadsoft.com/xsi";
-            _defaultNamespace = "http://www.w3.org/2001/XMLSchema-instance";
+            _schemaInstanceNamespace = "http://www.w3.org/2001/XMLSchema-instance";
             _rootNode = doc.Root;
         }
 
@@ -29,9 +29,9 @@ namespace CloudPhoneSystems.Classes.Nextiva
         {
             get
             {
-                var logs = _rootNode.Element(_xsiNamespace + "eventID");
-                if (logs != null)
-                    return logs.Value;
+                var eventIdElement = _rootNode.Element(_xsiNamespace + "eventID");
+                if (eventIdElement != null)
+                    return eventIdElement.Value;
                 return string.Empty;
             }
         }
@@ -45,12 +45,12 @@ namespace CloudPhoneSystems.Classes.Nextiva
                 {
                     // The event kind is read from the XMLSchema-instance type attribute on
                     // eventData.
-                    var callReceiongevent = eventDataElement.Attribute(_defaultNamespace + "type");
-                    if (callReceiongevent == null)
+                    var typeAttribute = eventDataElement.Attribute(_schemaInstanceNamespace + "type");
+                    if (typeAttribute == null)
                     {
                         return Entities.CallCenter.Classes.CallDirection.Unknown;
                     }
-                    var typeValue = callReceiongevent.Value;
+                    var typeValue = typeAttribute.Value;
                     // Substring matching, so any type name containing these words maps the same
                     // way.
                     if (typeValue.Contains("CallReceivedEvent"))
