@@ -211,16 +211,16 @@ namespace CloudPhoneSystems.Classes
                             while ((responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length)) > 0)
                                 bytes.Write(responseBuffer, 0, responseBufferLength);
                             str.Append(Encoding.UTF8.GetString(bytes.ToArray()));
-                            var rssXml = new XmlDocument();
-                            rssXml.LoadXml(str.ToString());
-                            if (rssXml.GetElementsByTagName("state").Item(0).InnerText != "Active")
+                            var responseXml = new XmlDocument();
+                            responseXml.LoadXml(str.ToString());
+                            if (responseXml.GetElementsByTagName("state").Item(0).InnerText != "Active")
                             {
                                 return;
                             }
-                            var personality = rssXml.GetElementsByTagName("personality");
-                            var remoteParties = rssXml.GetElementsByTagName("remoteParty");
-                            var callType = rssXml.GetElementsByTagName("callType");
-                            var callId = rssXml.GetElementsByTagName("callId");
+                            var personality = responseXml.GetElementsByTagName("personality");
+                            var remoteParties = responseXml.GetElementsByTagName("remoteParty");
+                            var callType = responseXml.GetElementsByTagName("callType");
+                            var callId = responseXml.GetElementsByTagName("callId");
                             // Only network calls whose id contains ":0" are reported.
                             if (callType.Item(0).InnerText != "Network" || !callId.Item(0).InnerText.Contains(":0")) return;//can't work with these types of calls
                             foreach (XmlNode remoteParty in remoteParties)
@@ -264,16 +264,16 @@ namespace CloudPhoneSystems.Classes
         }
 
         /// <summary>
-        /// Probes server numbers from seed upward until one answers; returns false at 10 without
-        /// trying it.
+        /// Probes server numbers from serverNumber upward until one answers; returns false at 10
+        /// without trying it.
         /// </summary>
-        private bool FindActiveServer(int seed)
+        private bool FindActiveServer(int serverNumber)
         {
-            if (seed >= 10) return false;
+            if (serverNumber >= 10) return false;
             try
             {
                 // The chosen server stays in static state shared by all requests.
-                CreateHttpRequest.SetUrl(seed);
+                CreateHttpRequest.SetUrl(serverNumber);
                 // Closed at once, or it holds one of the few connections allowed to the server.
                 CreateHttpRequest.WithGetMethod($"com.broadsoft.xsi-actions/v2.0/user/{_login}/calls", _login, _password).GetResponse().Close();
                 return true;
@@ -281,7 +281,7 @@ namespace CloudPhoneSystems.Classes
             catch (Exception e)
             {
                 System.Diagnostics.Trace.WriteLine(e.Message);
-                return FindActiveServer(seed + 1);
+                return FindActiveServer(serverNumber + 1);
             }
         }
 
@@ -312,9 +312,9 @@ namespace CloudPhoneSystems.Classes
                             while ((responseBufferLength = stream.Read(responseBuffer, 0, responseBuffer.Length)) > 0)
                                 bytes.Write(responseBuffer, 0, responseBufferLength);
                             str.Append(Encoding.UTF8.GetString(bytes.ToArray()));
-                            var rssXml = new XmlDocument();
-                            rssXml.LoadXml(FixXmlFormatting(str.ToString()));
-                            foreach (XmlNode call in rssXml.GetElementsByTagName("call"))
+                            var responseXml = new XmlDocument();
+                            responseXml.LoadXml(FixXmlFormatting(str.ToString()));
+                            foreach (XmlNode call in responseXml.GetElementsByTagName("call"))
                             {
                                 // Only calls whose text mentions this login are tracked.
                                 if (call.InnerText.Contains(_login))//should be one per item
