@@ -152,7 +152,7 @@ namespace CloudPhoneSystems.Classes
 
         private SubscriptionRequestData CreateSubscriptionRequest()
         {
-            var data = new SubscriptionRequestData()
+            return new SubscriptionRequestData()
             {
                 TargetIdType = "User",
                 Event = "Advanced Call",
@@ -160,7 +160,6 @@ namespace CloudPhoneSystems.Classes
                 ChannelSetId = _channelSetId,
                 ApplicationId = "TelneniaIMS"
             };
-            return data;
         }
 
         public void RingOut(string phoneNumber)
@@ -341,7 +340,7 @@ namespace CloudPhoneSystems.Classes
         public string FixXmlFormatting(string xml)
         {
             var target = @"<?xml version=""1.0"" encoding=""UTF-8""?>";
-            return xml.Replace(target, "").Insert(0, @"<?xml version=""1.0"" encoding=""UTF-8""?>");
+            return xml.Replace(target, "").Insert(0, target);
         }
 
         /// <summary>

@@ -192,11 +192,10 @@ namespace CloudPhoneSystems.Classes
 		/// </summary>
 		public void RingOut(string phoneNumber)
 		{
-			var to = phoneNumber;
 			var ringOutData = new
 			{
 				from = new { phoneNumber = _directNumber },
-				to = new { phoneNumber = to },
+				to = new { phoneNumber = phoneNumber },
 				callerId = new { phoneNumber = _login },
 				playPrompt = true,
 			};
